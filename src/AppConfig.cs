@@ -55,6 +55,92 @@ public class AppCfg {
     }
 }
 
+public class WidgetCfg {
+    public string Type { get; set; }     // clock, calendar, system, note, prayer, recycle, weather, network, pomodoro, island
+    public bool Enabled { get; set; }
+    public string Color { get; set; }
+    public string Variant { get; set; }  // clock: "analog" or digital; pomodoro: minutes; island: "media" or clock
+    public bool ShowSeconds { get; set; }
+    public string Text { get; set; }
+    public string City { get; set; }     // weather
+    public int X { get; set; }
+    public int Y { get; set; }
+    public List<NoteTab> Tabs { get; set; }
+    public int ActiveTab { get; set; }
+
+    private static int placed;
+
+    public WidgetCfg() {
+        Color = "#38BDF8";
+        Variant = "";
+        Text = "";
+        City = "القاهرة";
+        Tabs = new List<NoteTab>();
+        // Each new widget gets the next cell of a 3x3 grid on the primary screen's working area.
+        var wa = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
+        int i = placed++;
+        X = wa.Left + 40 + i % 3 * 360;
+        Y = wa.Top + 40 + i / 3 % 3 * 320;
+    }
+}
+
+public class NoteTab {
+    public string Title { get; set; }
+    public string Text { get; set; }
+
+    public NoteTab() {
+        Title = "ملاحظات";
+        Text = "";
+    }
+}
+
+public class PrayerCfg {
+    public bool Enabled { get; set; }
+    public string City { get; set; }
+    public int Before { get; set; }      // minutes before the prayer for the first alert
+    public string SoundBefore { get; set; }
+    public bool AtTime { get; set; }
+    public string SoundAt { get; set; }
+    public List<string> Prayers { get; set; } // keys of Prayer.Keys that alert
+
+    public PrayerCfg() {
+        City = "القاهرة";
+        Before = 10;
+        SoundBefore = "";
+        AtTime = true;
+        SoundAt = "";
+        Prayers = new List<string> { "fajr", "dhuhr", "asr", "maghrib", "isha" };
+    }
+}
+
+public class TaskCfg {
+    public string Id { get; set; }
+    public string Title { get; set; }
+    public string Time { get; set; }     // HH:mm
+    public string Repeat { get; set; }   // once, daily, days
+    public string Date { get; set; }     // yyyy-MM-dd, for once
+    public List<int> Days { get; set; }  // DayOfWeek numbers, for days
+    public bool Notify { get; set; }
+    public bool PlaySound { get; set; }
+    public string SoundPath { get; set; }
+    public bool Enabled { get; set; }
+    public string LastFired { get; set; } // yyyy-MM-dd of the last firing
+
+    public TaskCfg() {
+        Id = System.Guid.NewGuid().ToString("N");
+        Title = "";
+        Time = "09:00";
+        Repeat = "once";
+        Date = System.DateTime.Today.ToString("yyyy-MM-dd");
+        Days = new List<int>();
+        Notify = true;
+        PlaySound = true;
+        SoundPath = "";
+        Enabled = true;
+        LastFired = "";
+    }
+}
+
 // Design tokens — ninja after-dark or apple glassy.
 internal static class Tokens {
     /// <summary>
