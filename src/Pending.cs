@@ -7,38 +7,10 @@ using System.Windows.Forms;
 
 static partial class Program
 {
-    public static List<string> Items(GroupCfg g) { throw new NotImplementedException(); }
-    public static string IconDataUrl(string path) { throw new NotImplementedException(); }
-    public static string NewGroupFolder(string name) { throw new NotImplementedException(); }
-    public static void Recycle(string path) { throw new NotImplementedException(); }
-    public static void SetOrder(GroupCfg g, List<string> names) { throw new NotImplementedException(); }
-    public static string MoveItem(GroupCfg from, GroupCfg to, string file, int index) { throw new NotImplementedException(); }
-    public static void AddToGroup(string path, GroupCfg g) { throw new NotImplementedException(); }
-    public static void Launch(string path) { throw new NotImplementedException(); }
-    public static void Reload() { throw new NotImplementedException(); }
-    public static void RedrawTiles() { throw new NotImplementedException(); }
-    public static void AutoArrange() { throw new NotImplementedException(); }
     public static void Alert(string title, string body, bool notify, bool sound, string soundPath) { throw new NotImplementedException(); }
 }
 
 static class Alerts { public static void Start() { throw new NotImplementedException(); } }
-static class Organizer
-{
-    public static bool CanUndo => throw new NotImplementedException();
-    public static string Run() { throw new NotImplementedException(); }
-    public static string Undo() { throw new NotImplementedException(); }
-}
-static class ShellItems
-{
-    public static readonly Dictionary<string, string> Known = new Dictionary<string, string>();
-    public static string AddParsingName(string item, GroupCfg g) { throw new NotImplementedException(); }
-}
-static class ShellMenu
-{
-    public static bool HandleMsg(ref Message m) { return false; }
-    public static int Show(IntPtr owner, string path, Point pt, string extra) { throw new NotImplementedException(); }
-}
-static class Autostart { public static bool Enabled { get => throw new NotImplementedException(); set => throw new NotImplementedException(); } }
 static class Sound
 {
     public static void Play(string path) { throw new NotImplementedException(); }
