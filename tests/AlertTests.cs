@@ -88,7 +88,7 @@ public class AlertTests
     }
 
     [Fact]
-    public void PowerTimerCountsPausesAddsAndRunsAtZero()
+    public async System.Threading.Tasks.Task PowerTimerCountsPausesAddsAndRunsAtZero()
     {
         Environment.SetEnvironmentVariable("NINJA_MEDIA", "سورة الكهف|العفاسي");
         PowerTimer.Start(60);
@@ -107,7 +107,7 @@ public class AlertTests
         Assert.False(PowerTimer.Active);
         Assert.Equal(TimeSpan.Zero, PowerTimer.Remaining);
 
-        var session = GlobalSystemMediaTransportControlsSessionManager.RequestAsync().Result.GetCurrentSession();
+        var session = (await GlobalSystemMediaTransportControlsSessionManager.RequestAsync()).GetCurrentSession();
         Assert.Equal(GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing, session.GetPlaybackInfo().PlaybackStatus);
         PowerTimer.Power = "lock";
         PowerTimer.PauseMedia = true;

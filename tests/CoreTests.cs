@@ -36,9 +36,10 @@ public class CoreTests
     public void ReloadWidgetsOpensAWindowPerEnabledWidget()
     {
         var cfg = Ui.Fresh();
-        foreach (var w in cfg.Widgets) w.Enabled = w.Type == "clock" || w.Type == "note";
+        foreach (var w in cfg.Widgets) w.Enabled = w.Type == "clock" || w.Type == "note" || w.Type == "island";
         Program.ReloadWidgets();
         Assert.Equal(new[] { "clock", "note" }, Application.OpenForms.OfType<WidgetWindow>().Select(w => w.W.Type).OrderBy(t => t));
+        Assert.Same(Program.Notch, Application.OpenForms.OfType<NotchWindow>().Single());
 
         cfg.Widgets.First(w => w.Type == "note").Enabled = false;
         Program.ReloadWidgets();
@@ -47,6 +48,7 @@ public class CoreTests
         foreach (var w in cfg.Widgets) w.Enabled = false;
         Program.ReloadWidgets();
         Assert.Empty(Application.OpenForms.OfType<WidgetWindow>());
+        Assert.Null(Program.Notch);
     }
 
     [Fact]
