@@ -76,6 +76,7 @@ namespace Microsoft.Web.WebView2.Core
         private static HttpListener listener;
         private static string address;
         private static readonly List<string> pending = new List<string>();
+        private static int polls;
 
         private const string Script = @"(function(){var hs=[];
 function post(m,files){return fetch('/__webview/post'+(files?'?files='+encodeURIComponent(files.join('\n')):''),{method:'POST',body:JSON.stringify(m)});}
@@ -148,9 +149,15 @@ addEventListener('DOMContentLoaded',poll);})();";
                     string[] msgs;
                     lock (pending)
                     {
-                        if (pending.Count == 0) Monitor.Wait(pending, 20000);
-                        msgs = pending.ToArray();
-                        pending.Clear();
+                        // Only the newest poll takes messages: an older one may belong to a page that
+                        // has gone, and would lose them.
+                        int me = ++polls;
+                        Monitor.PulseAll(pending);
+                        var until = DateTime.Now.AddSeconds(20);
+                        while (pending.Count == 0 && me == polls && DateTime.Now < until)
+                            Monitor.Wait(pending, Math.Max(1, (int)(until - DateTime.Now).TotalMilliseconds));
+                        msgs = me == polls ? pending.ToArray() : new string[0];
+                        if (me == polls) pending.Clear();
                     }
                     res.ContentType = "application/json; charset=utf-8";
                     body = Encoding.UTF8.GetBytes("[" + string.Join(",", msgs) + "]");

@@ -123,9 +123,10 @@ function look() {
 
 function sendLook() {
   // Every look field goes with each update: a missing flag would turn it off.
-  send('updateLook', { tileSize: +$('#tileSize').value, panelStyle: $('#panelStyle').value, theme: $('#theme').value, maxColumns: +$('#maxColumns').value,
-    showLabels: $('#showLabels').checked, openOnHover: $('#openOnHover').checked, autostart: $('#autostart').checked });
-  Object.assign(S.look, { tileSize: +$('#tileSize').value, theme: $('#theme').value });
+  const o = { tileSize: +$('#tileSize').value, panelStyle: $('#panelStyle').value, theme: $('#theme').value, maxColumns: +$('#maxColumns').value,
+    showLabels: $('#showLabels').checked, openOnHover: $('#openOnHover').checked, autostart: $('#autostart').checked };
+  send('updateLook', o);
+  Object.assign(S.look, o);
   render();
 }
 
@@ -160,7 +161,7 @@ function timer() {
   if (t.active) return `<div class="card"><div class="big" id="count">${clock(left())}</div><p style="text-align:center" class="dim">${esc(t.actionName)}${t.paused ? ' · متوقف' : ''}</p>
     <div class="row" style="justify-content:center">${t.paused ? `<button class="main" onclick="send('timerResume')">كمّل</button>` : `<button onclick="send('timerPause')">وقّف مؤقتاً</button>`}
     <button onclick="send('timerAdd',{seconds:300})">+5 دقايق</button><button onclick="send('timerCancel')">إلغاء</button></div></div>`;
-  return `<div class="card"><div class="row">بعد <input id="th" type="number" min="0" value="0" style="width:60px"> ساعة و <input id="tm" type="number" min="0" value="30" style="width:60px"> دقيقة
+  return `<div class="card"><div class="row">بعد <input id="th" type="number" min="0" value="0" style="width:60px"> ساعة و <input id="tm" type="number" min="0" value="30" style="width:60px"> دقيقة و <input id="ts" type="number" min="0" value="0" style="width:60px"> ثانية
     ${pick(POWER, t.power || 'sleep', '', 'power')}</div>
     <div class="row">${chk('وقّف الميديا', t.pauseMedia, '', 'pauseMedia')} ${chk('اقفل كل البرامج', t.closeAll, 'render()', 'closeAll')} ${chk('اقفلها بالعافية', t.force, '', 'force')}</div>
     <div class="row"><button onclick="send('listApps')">اختار برامج تتقفل</button></div>` +
@@ -170,7 +171,7 @@ function timer() {
 }
 
 function startTimer() {
-  send('timerStart', { seconds: ($('#th').value * 3600) + ($('#tm').value * 60), power: $('#power').value, pauseMedia: $('#pauseMedia').checked,
+  send('timerStart', { seconds: $('#th').value * 3600 + $('#tm').value * 60 + +$('#ts').value, power: $('#power').value, pauseMedia: $('#pauseMedia').checked,
     closeAll: $('#closeAll').checked, force: $('#force').checked, apps: apps ? apps.filter((a, i) => $('#app' + i).checked).map(a => a.name) : [] });
 }
 
@@ -249,6 +250,7 @@ function loadSurahs() {
 function openSurah(n, verse) {
   fetch('quran/' + n + '.json').then(r => r.json()).then(s => {
     document.querySelectorAll('#surahs div').forEach(d => d.className = d.id === 's' + n ? 'on' : '');
+    $('#s' + n).scrollIntoView({ block: 'nearest' });
     $('#verses').innerHTML = `<h3>سورة ${s.name}</h3>` + s.verses.map(v => `<span id="v${v.id}" onclick="mark(${n},${v.id})">${v.text}</span><i>﴿${v.id}﴾</i>`).join(' ');
     if (verse) { $('#v' + verse).className = 'last'; $('#v' + verse).scrollIntoView({ block: 'center' }); }
   });
