@@ -120,7 +120,7 @@ internal class GroupPanel : LayeredForm
         float size = cfg.TileSize * S, pad = 14 * S, title = 40 * S;
         bool labels = cfg.ShowLabels;
         if (style == "list") { cols = 1; cellW = 280 * S; cellH = Math.Max(36 * S, size * 0.45f); }
-        else { cols = Math.Max(1, Math.Min(cfg.MaxColumns, Math.Max(1, items.Count))); cellW = size; cellH = size + (labels ? 22 * S : 0); }
+        else { cols = Math.Max(1, Math.Min(cfg.MaxColumns, items.Count)); cellW = size; cellH = size + (labels ? 22 * S : 0); }
         int rows = Math.Max(1, (items.Count + cols - 1) / cols);
         var wa = Screen.FromRectangle(tile).WorkingArea;
         Size = new Size((int)Math.Max(220 * S, pad * 2 + cols * cellW), (int)Math.Min(wa.Height, title + pad + rows * cellH + pad));

@@ -49,7 +49,7 @@ static partial class Program
     /// <summary>
     /// "name", or "name 2", "name 3"… (before the extension) until nothing in folder has it.
     /// </summary>
-    private static string UniqueName(string folder, string name)
+    public static string UniqueName(string folder, string name)
     {
         string stem = Path.GetFileNameWithoutExtension(name), ext = Path.GetExtension(name), n = name;
         for (int i = 2; File.Exists(Path.Combine(folder, n)) || Directory.Exists(Path.Combine(folder, n)); i++) n = stem + " " + i + ext;
@@ -81,15 +81,13 @@ static partial class Program
         string src = Path.Combine(from.Folder, file), dst = Path.Combine(to.Folder, file);
         if (!File.Exists(src) && !Directory.Exists(src)) return "الملف «" + file + "» مش موجود";
         if (File.Exists(dst) || Directory.Exists(dst)) return "فيه ملف اسمه «" + file + "» في الجروب ده بالفعل";
-        var order = Items(to).Select(Path.GetFileName).ToList();
         try
         {
             if (Directory.Exists(src)) Directory.Move(src, dst);
             else File.Move(src, dst);
         }
         catch (Exception ex) { return "معرفتش أنقل «" + file + "»: " + ex.Message; }
-        order.Insert(index < 0 || index > order.Count ? order.Count : index, file);
-        to.Order = order;
+        PlaceInOrder(to, file, index);
         from.Order.Remove(file);
         Save();
         return null;
@@ -101,16 +99,25 @@ static partial class Program
     /// </summary>
     public static string AddToGroup(string path, GroupCfg g)
     {
-        var order = Items(g).Select(Path.GetFileName).ToList();
         string ext = Path.GetExtension(path).ToLowerInvariant();
         bool copy = ext == ".lnk" || ext == ".url";
         string name = UniqueName(g.Folder, copy ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path) + ".lnk");
         string dst = Path.Combine(g.Folder, name);
         if (copy) File.Copy(path, dst);
         else WriteShortcut(dst, Path.GetFullPath(path));
-        order.Add(name);
-        g.Order = order;
+        PlaceInOrder(g, name, -1);
         return dst;
+    }
+
+    /// <summary>
+    /// Writes out the group's order with name at index (-1 = end). An empty order means
+    /// alphabetical, so the current order is written out rather than name alone.
+    /// </summary>
+    public static void PlaceInOrder(GroupCfg g, string name, int index)
+    {
+        var order = Items(g).Select(Path.GetFileName).Where(n => n != name).ToList();
+        order.Insert(index < 0 || index > order.Count ? order.Count : index, name);
+        g.Order = order;
     }
 
     /// <summary>

@@ -44,9 +44,7 @@ static class Organizer
                 g = new GroupCfg { Name = kind, Color = Program.Palette[groups.Count % Program.Palette.Length], Folder = Program.NewGroupFolder(kind) };
                 groups.Add(g);
             }
-            string dst = Path.Combine(g.Folder, Path.GetFileName(src));
-            for (int i = 2; File.Exists(dst) || Directory.Exists(dst); i++)
-                dst = Path.Combine(g.Folder, Path.GetFileNameWithoutExtension(src) + " " + i + Path.GetExtension(src));
+            string dst = Path.Combine(g.Folder, Program.UniqueName(g.Folder, Path.GetFileName(src)));
             try
             {
                 if (Directory.Exists(src)) Directory.Move(src, dst);

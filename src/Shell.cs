@@ -35,10 +35,8 @@ static class ShellItems
             if (!item.StartsWith("::")) return Program.AddToGroup(item, g);
             string path = Path.Combine(g.Folder, Places.First(p => p[1] == item)[2] + "." + item.Substring(2));
             if (Directory.Exists(path)) return null;
-            var order = Program.Items(g).Select(Path.GetFileName).ToList();
             Directory.CreateDirectory(path);
-            order.Add(Path.GetFileName(path));
-            g.Order = order;
+            Program.PlaceInOrder(g, Path.GetFileName(path), -1);
             return path;
         }
         catch { return null; }
