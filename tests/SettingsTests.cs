@@ -15,13 +15,13 @@ sealed class Page : IDisposable
     const string Base = "http://127.0.0.1:8798/__webview/";
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     readonly SynchronizationContext old = SynchronizationContext.Current;
-    readonly SettingsForm form;
+    public readonly SettingsForm Window;
 
     public Page()
     {
         Environment.SetEnvironmentVariable("NINJA_WEBVIEW_PORT", "8798");
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        form = new SettingsForm();
+        Window = new SettingsForm();
         State("getState");
     }
 
@@ -41,8 +41,8 @@ sealed class Page : IDisposable
 
     public void Dispose()
     {
-        form.Close();
-        form.Dispose();
+        Window.Close();
+        Window.Dispose();
         SynchronizationContext.SetSynchronizationContext(old);
     }
 }
@@ -165,5 +165,17 @@ public class SettingsTests
         Assert.Equal("https://example.org/36.mp3", list[1]["url"]);
         page.State("quranRemove", new { i = 0 });
         Assert.Equal("يس", cfg.QuranPlaylist.Single().Title);
+
+        // While the page plays, closing only hides the window; the tray's stop reaches the page.
+        Program.tray = new NotifyIcon();
+        page.Send("audioState", new { playing = true }, false);
+        page.Window.Show();
+        page.Window.Close();
+        Assert.False(page.Window.IsDisposed);
+        Assert.False(page.Window.Visible);
+        page.Window.AudioCommand("stop");
+        Assert.Equal("stop", page.Send("audioState", new { playing = false })[0]["cmd"]);
+        Program.tray.Dispose();
+        Program.tray = null;
     }
 }
