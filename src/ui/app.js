@@ -68,7 +68,7 @@ function groups() {
       ondragstart="drag={group:${i}}" ondragover="event.preventDefault()" ondrop="dropOnGroup(event,${i})">
       <span class="dot" style="background:${esc(x.color)}"></span>${esc(x.name)}${x.hidden ? ' <span class="dim">(مخفي)</span>' : ''}</li>`).join('') + '</ul>';
   if (!g) return h + '<p class="dim">مفيش جروبات لسه.</p></div>';
-  h += `<div class="card" style="flex:1"><div class="row"><input value="${esc(g.name)}" oninput="send('updateGroup',{index:sel,name:this.value})">
+  h += `<div class="card" style="flex:1"><div class="row"><input value="${esc(g.name)}" oninput="S.groups[sel].name=this.value;send('updateGroup',{index:sel,name:this.value})">
     ${swatches(g.color, "send('updateGroup',{index:sel,color:'$'})")}</div>
     <div class="row">العرض: ${pick(Object.assign({ '': 'زي الإعداد العام' }, STYLES), g.panelStyle, "send('updateGroup',{index:sel,panelStyle:this.value})")}
     ${chk('مخفي', g.hidden, "send('updateGroup',{index:sel,hidden:this.checked})")}</div>
@@ -163,7 +163,7 @@ function timer() {
     <button onclick="send('timerAdd',{seconds:300})">+5 دقايق</button><button onclick="send('timerCancel')">إلغاء</button></div></div>`;
   return `<div class="card"><div class="row">بعد <input id="th" type="number" min="0" value="0" style="width:60px"> ساعة و <input id="tm" type="number" min="0" value="30" style="width:60px"> دقيقة و <input id="ts" type="number" min="0" value="0" style="width:60px"> ثانية
     ${pick(POWER, t.power || 'sleep', '', 'power')}</div>
-    <div class="row">${chk('وقّف الميديا', t.pauseMedia, '', 'pauseMedia')} ${chk('اقفل كل البرامج', t.closeAll, 'render()', 'closeAll')} ${chk('اقفلها بالعافية', t.force, '', 'force')}</div>
+    <div class="row">${chk('وقّف الميديا', t.pauseMedia, '', 'pauseMedia')} ${chk('اقفل كل البرامج', t.closeAll, '', 'closeAll')} ${chk('اقفلها بالعافية', t.force, '', 'force')}</div>
     <div class="row"><button onclick="send('listApps')">اختار برامج تتقفل</button></div>` +
     (apps ? apps.map((a, i) => `<div class="row">${chk(`${a.icon ? `<img src="${a.icon}" width="20">` : ''} ${esc(a.name)} <span class="dim">${esc(a.title)}${a.count > 1 ? ' ×' + a.count : ''}</span>`,
       (t.apps || []).indexOf(a.name) >= 0, '', 'app' + i)}</div>`).join('') || '<p class="dim">مفيش برامج مفتوحة.</p>' : '') +
@@ -192,7 +192,7 @@ function alerts() {
     <span class="dim">${esc(t.time)} · ${t.repeat === 'days' ? t.days.map(d => DAYS[d]).join('، ') : t.repeat === 'once' ? esc(t.date) : REPEAT[t.repeat]}</span>
     <button onclick="task=S.tasks.find(x=>x.id==='${t.id}');render()">تعديل</button><button onclick="send('testTask',{id:'${t.id}'})">جرّب</button>
     <button onclick="send('deleteTask',{id:'${t.id}'})">امسح</button></div>`).join('');
-  const t = task || { title: '', time: '09:00', repeat: 'once', date: new Date().toISOString().slice(0, 10), days: [], notify: true, sound: true, soundPath: '' };
+  const t = task || { title: '', time: '09:00', repeat: 'once', date: new Date(Date.now() - new Date().getTimezoneOffset() * 60000).toISOString().slice(0, 10), days: [], notify: true, sound: true, soundPath: '' };
   return h + `<div class="card"><div class="row"><input id="tTitle" placeholder="اسم المهمة" value="${esc(t.title)}"> <input id="tTime" type="time" value="${esc(t.time)}">
     ${pick(REPEAT, t.repeat, 'task=readTask();render()', 'tRepeat')} ${t.repeat === 'once' ? `<input id="tDate" type="date" value="${esc(t.date)}">` : ''}</div>
     ${t.repeat === 'days' ? '<div class="row">' + DAYS.map((d, i) => chk(d, t.days.indexOf(i) >= 0, '', 'tDay' + i)).join(' ') + '</div>' : ''}
@@ -216,8 +216,14 @@ function listen() {
   return `<div class="card">` + S.quran.playlist.map((q, i) => `<div class="row"><button onclick="play(${i})">${i === playing ? '⏸' : '▶'}</button>
     <span style="flex:1">${esc(q.title)}</span><span class="dim">${q.local ? 'ملف' : 'رابط'}</span><button onclick="send('quranRemove',{i:${i}})">✕</button></div>`).join('') +
     `${S.quran.playlist.length ? '' : '<p class="dim">القائمة فاضية.</p>'}</div><div class="card row"><input id="qTitle" placeholder="الاسم">
-    <input id="qUrl" placeholder="https://…" style="width:320px"><button onclick="send('quranAdd',{title:$('#qTitle').value,url:$('#qUrl').value})">+ رابط</button>
+    <input id="qUrl" placeholder="https://…" style="width:320px"><button onclick="addLink()">+ رابط</button>
     <button onclick="send('quranAddFiles')">+ ملفات</button></div>`;
+}
+
+function addLink() {
+  // An empty path would break the host's audio folder mapping, so it is never sent.
+  if (!$('#qUrl').value.trim()) return toast('اكتب الرابط الأول');
+  send('quranAdd', { title: $('#qTitle').value, url: $('#qUrl').value.trim() });
 }
 
 function play(i) {
