@@ -16,13 +16,21 @@ sealed class Page : IDisposable
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     readonly SynchronizationContext old = SynchronizationContext.Current;
     public readonly SettingsForm Window;
+    public readonly Dictionary<string, object> Opened;
 
-    public Page()
+    /// <summary>A new window, or with handOver the one that a second start's page opens.</summary>
+    public Page(string handOver = null)
     {
         Environment.SetEnvironmentVariable("NINJA_WEBVIEW_PORT", "8798");
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        Window = new SettingsForm();
-        State("getState");
+        if (handOver == null) Window = new SettingsForm();
+        else
+        {
+            Assert.True(Program.HandOver(handOver));
+            Ui.Pump(() => Application.OpenForms.OfType<SettingsForm>().Any());
+            Window = Application.OpenForms.OfType<SettingsForm>().Single();
+        }
+        Opened = State("getState");
     }
 
     /// <summary>Sends a command as the page does; returns what the host posted back, if asked.</summary>
@@ -75,6 +83,17 @@ public class SettingsTests
         Assert.Single(cfg.Groups);
         Assert.False(Directory.Exists(folder));
         Assert.Equal(0, s["select"]);
+    }
+
+    [Fact]
+    public void SecondStartHandsItsPageToTheRunningCopy()
+    {
+        Ui.Fresh();
+        var ui = new Control();
+        ui.CreateControl();
+        Program.Listen(ui);
+        using var page = new Page("timer");
+        Assert.Equal("timer", page.Opened["page"]);
     }
 
     [Fact]
