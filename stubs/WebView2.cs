@@ -77,10 +77,12 @@ namespace Microsoft.Web.WebView2.Core
         private static string address;
         private static readonly List<string> pending = new List<string>();
         private static int polls;
+        private static string page;
 
-        private const string Script = @"(function(){var hs=[];
-function post(m,files){return fetch('/__webview/post'+(files?'?files='+encodeURIComponent(files.join('\n')):''),{method:'POST',body:JSON.stringify(m)});}
-function poll(){fetch('/__webview/poll').then(function(r){return r.json();}).then(function(a){a.forEach(function(d){hs.forEach(function(h){h({data:d});});});poll();},function(){setTimeout(poll,1000);});}
+        // Each page load sends an id of its own with its polls and posts (see Seen).
+        private const string Script = @"(function(){var hs=[],id=Math.random().toString(36).slice(2);
+function post(m,files){return fetch('/__webview/post?id='+id+(files?'&files='+encodeURIComponent(files.join('\n')):''),{method:'POST',body:JSON.stringify(m)});}
+function poll(){fetch('/__webview/poll?id='+id).then(function(r){return r.json();}).then(function(a){a.forEach(function(d){hs.forEach(function(h){h({data:d});});});poll();},function(){setTimeout(poll,1000);});}
 window.chrome=window.chrome||{};
 window.chrome.webview={postMessage:function(m){post(m);},
 postMessageWithAdditionalObjects:function(m,objs){Promise.all(Array.prototype.map.call(objs,function(f){return fetch('/__webview/file?name='+encodeURIComponent(f.name),{method:'POST',body:f}).then(function(r){return r.text();});})).then(function(p){post(m,p);});},
@@ -126,6 +128,7 @@ addEventListener('DOMContentLoaded',poll);})();";
                     string json = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
                     string files = c.Request.QueryString["files"];
                     var objs = files == null ? null : files.Split('\n').Select(f => (object)new CoreWebView2File { Path = f }).ToList();
+                    Seen(c.Request.QueryString["id"]);
                     var core = Current;
                     if (core != null)
                     {
@@ -147,17 +150,20 @@ addEventListener('DOMContentLoaded',poll);})();";
                 else if (path == "/__webview/poll")
                 {
                     string[] msgs;
+                    string id = c.Request.QueryString["id"];
                     lock (pending)
                     {
-                        // Only the newest poll takes messages: an older one may belong to a page that
-                        // has gone, and would lose them.
+                        // Only the newest poll of the newest page takes messages: an older one may
+                        // belong to a page that has gone, and would lose them.
                         int me = ++polls;
+                        page = id;
                         Monitor.PulseAll(pending);
                         var until = DateTime.Now.AddSeconds(20);
-                        while (pending.Count == 0 && me == polls && DateTime.Now < until)
+                        while (pending.Count == 0 && me == polls && id == page && DateTime.Now < until)
                             Monitor.Wait(pending, Math.Max(1, (int)(until - DateTime.Now).TotalMilliseconds));
-                        msgs = me == polls ? pending.ToArray() : new string[0];
-                        if (me == polls) pending.Clear();
+                        bool newest = me == polls && id == page;
+                        msgs = newest ? pending.ToArray() : new string[0];
+                        if (newest) pending.Clear();
                     }
                     res.ContentType = "application/json; charset=utf-8";
                     body = Encoding.UTF8.GetBytes("[" + string.Join(",", msgs) + "]");
@@ -174,6 +180,16 @@ addEventListener('DOMContentLoaded',poll);})();";
                 try { res.StatusCode = 500; Console.WriteLine("webview stand-in: " + ex.Message); } catch { }
             }
             try { res.Close(); } catch { }
+        }
+
+        /// <summary>
+        /// A post or poll from another page load makes that page the newest and wakes the old page's
+        /// poll, which then answers empty: after a reload, the old poll still waits on a gone browser.
+        /// </summary>
+        private static void Seen(string id)
+        {
+            lock (pending)
+                if (id != page) { page = id; Monitor.PulseAll(pending); }
         }
 
         private static byte[] ServeFile(string path, HttpListenerResponse res)

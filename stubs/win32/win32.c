@@ -1,7 +1,8 @@
 /* Stand-in for the Win32 DLLs the program imports (user32, gdi32, shell32, kernel32, comctl32,
  * dwmapi, winmm, powrprof, advapi32); mono.config maps each DLL name here. Each function does
  * what it honestly can on Linux and otherwise answers as a machine without that facility would.
- * It never suspends, powers off, restarts, locks or logs out this machine: it prints the call. */
+ * It never suspends, powers off, restarts, locks or logs out this machine: it prints the call.
+ * Setting: NINJA_MENU_CHOICE=N makes a popup menu answer the command id N (unset: dismissed). */
 #define _XOPEN_SOURCE 700
 #include <stdio.h>
 #include <stdlib.h>
@@ -130,7 +131,16 @@ BOOL DestroyIcon(void *h) { return 1; }
 void *CreatePopupMenu(void) { static int menu; return &menu; }
 BOOL AppendMenuW(void *m, uint32_t flags, uintptr_t id, const WCHAR *text) { return 1; }
 BOOL DestroyMenu(void *m) { return 1; }
-int TrackPopupMenuEx(void *m, uint32_t flags, int x, int y, void *owner, void *tpm) { say("TrackPopupMenuEx: dismissed"); return 0; }
+/* The user's pick is NINJA_MENU_CHOICE's command id (1 is ShellMenu's own entry); unset, dismissed. */
+int TrackPopupMenuEx(void *m, uint32_t flags, int x, int y, void *owner, void *tpm)
+{
+    const char *c = getenv("NINJA_MENU_CHOICE");
+    int id = c ? atoi(c) : 0;
+    char b[64];
+    snprintf(b, sizeof b, "TrackPopupMenuEx: chose %d", id);
+    say(id ? b : "TrackPopupMenuEx: dismissed");
+    return id;
+}
 BOOL LockWorkStation(void) { say("LockWorkStation (not done on this machine)"); return 1; }
 BOOL ExitWindowsEx(uint32_t flags, uint32_t reason)
 {
