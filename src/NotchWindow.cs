@@ -310,9 +310,9 @@ class NotchWindow : LayeredForm
         anim.Start();
         // This one-shot timer fires just after the message expires to restart the animation,
         // because otherwise nothing wakes the settled animation to shrink the pill back. It
-        // disposes itself after its single tick.
+        // disposes itself after its single tick, and wakes no notch that has closed meanwhile.
         var t = new Timer { Interval = seconds * 1000 + 100 };
-        t.Tick += (s, e) => { t.Stop(); t.Dispose(); anim.Start(); };  // collapse back when done
+        t.Tick += (s, e) => { t.Stop(); t.Dispose(); if (!IsDisposed) anim.Start(); };  // collapse back when done
         t.Start();
     }
 
