@@ -142,8 +142,8 @@ class NotchWindow : LayeredForm
         catch { hasMedia = false; }
         finally { polling = false; }
         // The peak meter is kept only while the audio fallback is driving the display; once a
-        // media session reports media, the fallback is skipped and its meter dropped.
-        if (hasMedia && !viaAudio) meter = null; else AudioFallback();
+        // media session reports media, the fallback is skipped and dropped with its meter.
+        if (hasMedia) { viaAudio = false; audioPid = 0; meter = null; } else AudioFallback();
         anim.Start();
     }
 

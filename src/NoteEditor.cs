@@ -6,12 +6,15 @@ using System.Windows.Forms;
 class NoteEditor : Form
 {
     [DllImport("gdi32.dll")] static extern IntPtr CreateRoundRectRgn(int a, int b, int c, int d, int e, int f);
+    [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr obj);
 
     readonly WidgetCfg W; readonly Action onDone;
     readonly Color bg, fg, chip, accent;
     readonly FlowLayoutPanel tabs = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = false, RightToLeft = RightToLeft.Yes, Padding = new Padding(8, 8, 8, 0) };
     readonly TextBox body = new TextBox { Multiline = true, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical, RightToLeft = RightToLeft.Yes, AcceptsTab = true };
     readonly TextBox rename = new TextBox { BorderStyle = BorderStyle.FixedSingle, Visible = false, RightToLeft = RightToLeft.Yes };
+    DateTime lastTabClick;
+    bool confirming;   // the delete confirmation box is open
 
     public NoteEditor(WidgetCfg w, Rectangle bounds, Action done)
     {
@@ -24,7 +27,10 @@ class NoteEditor : Form
         Bounds = bounds; BackColor = bg; KeyPreview = true;
         // The region is one pixel larger than the form so the right and bottom edges are not
         // clipped; the corner diameter scales with S, e.g. 48 at S=1 and 72 at S=1.5.
-        Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, (int)(48 * S), (int)(48 * S)));
+        // FromHrgn copies the region, so the handle is deleted after.
+        IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, (int)(48 * S), (int)(48 * S));
+        Region = Region.FromHrgn(rgn);
+        DeleteObject(rgn);
         Font = new Font("Segoe UI", 10.5f);
 
         var top = new Panel { Dock = DockStyle.Top, Height = (int)(46 * S), BackColor = bg };
@@ -59,25 +65,40 @@ class NoteEditor : Form
     void BuildTabs()
     {
         tabs.SuspendLayout();
+        // The old buttons are disposed after the click or menu handler that rebuilt them ends.
+        var old = new Control[tabs.Controls.Count];
+        tabs.Controls.CopyTo(old, 0);
         tabs.Controls.Clear();
+        if (old.Length > 0) BeginInvoke((Action)(() => { foreach (var c in old) { var f = c.Font; if (c.ContextMenuStrip != null) c.ContextMenuStrip.Dispose(); c.Dispose(); f.Dispose(); } }));
         for (int i = 0; i < W.Tabs.Count; i++)
         {
             int idx = i;
             var b = new Button { Text = W.Tabs[i].Title, AutoSize = true, FlatStyle = FlatStyle.Flat, Height = 28, Margin = new Padding(3, 0, 3, 0), Cursor = Cursors.Hand, BackColor = (i == W.ActiveTab) ? accent : chip, ForeColor = (i == W.ActiveTab) ? Color.White : fg, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) };
             b.FlatAppearance.BorderSize = 0;
             // idx is a per-iteration copy so each handler keeps its own tab index instead of the
-            // loop's final value.
-            b.Click += (s, e) => { W.ActiveTab = idx; BuildTabs(); LoadTab(); };
-            b.DoubleClick += (s, e) => { StartRename(b); };
+            // loop's final value. A button raises no DoubleClick, and the first click rebuilds the
+            // bar, so a second click on the now active tab within the double-click time renames it.
+            b.Click += (s, e) =>
+            {
+                if (idx == W.ActiveTab && (DateTime.Now - lastTabClick).TotalMilliseconds < SystemInformation.DoubleClickTime) { StartRename(b); return; }
+                lastTabClick = DateTime.Now; W.ActiveTab = idx; BuildTabs(); LoadTab();
+            };
             var cm = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
-            cm.Items.Add("تغيير الاسم", null, (s, e) => { W.ActiveTab = idx; StartRename(b); });
+            cm.Items.Add("تغيير الاسم", null, (s, e) => { W.ActiveTab = idx; BuildTabs(); LoadTab(); StartRename(b); });
             cm.Items.Add("حذف التاب", null, (s, e) =>
             {
                 if (W.Tabs.Count == 1) W.Tabs[0] = new NoteTab();
-                else if (MessageBox.Show(this, "تمسح تاب «" + W.Tabs[idx].Title + "» باللي مكتوب فيه؟", "Ninja Desktop", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading) == DialogResult.Yes) W.Tabs.RemoveAt(idx);
-                // After a removal ActiveTab may point past the end, so it is pulled back to the
-                // last tab; with one tab left, its content is reset instead of removing it, so the
-                // list never becomes empty.
+                else
+                {
+                    confirming = true;
+                    bool yes = MessageBox.Show(this, "تمسح تاب «" + W.Tabs[idx].Title + "» باللي مكتوب فيه؟", "Ninja Desktop", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading) == DialogResult.Yes;
+                    confirming = false;
+                    if (yes) { W.Tabs.RemoveAt(idx); if (idx < W.ActiveTab) W.ActiveTab--; }
+                }
+                // A removal before the active tab moves it down by one, so the same tab stays
+                // open; ActiveTab may still point past the end, so it is pulled back to the last
+                // tab; with one tab left, its content is reset instead of removing it, so the list
+                // never becomes empty.
                 W.ActiveTab = Math.Min(W.ActiveTab, W.Tabs.Count - 1);
                 BuildTabs(); LoadTab();
             });
@@ -119,9 +140,9 @@ class NoteEditor : Form
     {
         base.OnDeactivate(e);
         // The check is deferred because focus and ActiveForm are not settled yet during
-        // Deactivate; closing then would also fire while a tab's context menu or the delete
-        // confirmation box is open.
-        BeginInvoke((Action)(() => { if (!ContainsFocus && Form.ActiveForm == null && !IsDisposed && !anyMenuOpen()) Close(); }));
+        // Deactivate; the editor stays open while a tab's context menu or the delete
+        // confirmation box (not a WinForms form) is open.
+        BeginInvoke((Action)(() => { if (!ContainsFocus && Form.ActiveForm == null && !IsDisposed && !anyMenuOpen() && !confirming) Close(); }));
     }
     bool anyMenuOpen() { foreach (Control c in tabs.Controls) if (c.ContextMenuStrip != null && c.ContextMenuStrip.Visible) return true; return false; }
     /// <summary>

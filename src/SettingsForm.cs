@@ -114,7 +114,7 @@ internal partial class SettingsForm : Form
             { "prayer", prayer }, { "tasks", tasks },
             { "quran", new Dictionary<string, object> {
                 { "playlist", cfg.QuranPlaylist.Select(q => (Dictionary<string, object>)new Dictionary<string, object>
-                    { { "title", q.Title }, { "url", AudioUrl(q) }, { "local", !q.Path.StartsWith("http") } }).ToList() }
+                    { { "title", q.Title }, { "url", AudioUrl(q) }, { "local", !q.Path.StartsWith("http", StringComparison.OrdinalIgnoreCase) } }).ToList() }
             } }
         };
         if (select.HasValue)
@@ -527,8 +527,9 @@ internal partial class SettingsForm : Form
                 case "listApps":
                     // Windowed processes are grouped by name, ignoring case, and shown once per
                     // name with a count. The path, title and icon come from the first process
-                    // only.
-                    var apps = PowerTimer.WindowedApps().GroupBy(p => p.ProcessName, StringComparer.OrdinalIgnoreCase)
+                    // only. The processes are disposed once the list is made.
+                    var windowed = PowerTimer.WindowedApps();
+                    var apps = windowed.GroupBy(p => p.ProcessName, StringComparer.OrdinalIgnoreCase)
                         .Select(gr =>
                         {
                             Process first = gr.First();
@@ -546,6 +547,7 @@ internal partial class SettingsForm : Form
                                 { "icon", exePath != null ? Program.IconDataUrl(exePath) : "" }
                             };
                         }).OrderBy(d => d["name"].ToString(), StringComparer.OrdinalIgnoreCase).ToList();
+                    foreach (var p in windowed) p.Dispose();
                     web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new Dictionary<string, object>
                     { { "type", "apps" }, { "list", apps } }));
                     pushAfter = false;

@@ -298,7 +298,8 @@ internal class WidgetWindow : LayeredForm
             using (var p = Program.Round(addRect, th / 2)) using (var tb = new SolidBrush(Color.FromArgb(28, fg))) g.FillPath(tb, p);
             using var af = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             using var ab = new SolidBrush(fg);
-            g.DrawString("+", F(16, FontStyle.Bold), ab, addRect, af);
+            using var plus = F(16, FontStyle.Bold);
+            g.DrawString("+", plus, ab, addRect, af);
         }
         var note = W.Tabs[W.ActiveTab];
         bool empty = string.IsNullOrWhiteSpace(note.Text);

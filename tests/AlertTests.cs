@@ -88,6 +88,22 @@ public class AlertTests
     }
 
     [Fact]
+    public void NotchLeavesTheAudioFallbackWhenAMediaSessionHasMedia()
+    {
+        var cfg = Ui.Fresh();
+        var notch = new NotchWindow(cfg.Widgets.First(w => w.Type == "island"));
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        Environment.SetEnvironmentVariable("NINJA_MEDIA", "سورة الكهف|العفاسي");
+        // The fallback was showing an app's sound a moment ago.
+        typeof(NotchWindow).GetField("viaAudio", flags).SetValue(notch, true);
+        typeof(NotchWindow).GetField("lastSound", flags).SetValue(notch, DateTime.Now);
+        typeof(NotchWindow).GetMethod("Poll", flags).Invoke(notch, null);
+        Assert.False((bool)typeof(NotchWindow).GetField("viaAudio", flags).GetValue(notch));
+        Assert.True((bool)typeof(NotchWindow).GetField("hasMedia", flags).GetValue(notch));
+        notch.Dispose();
+    }
+
+    [Fact]
     public async System.Threading.Tasks.Task PowerTimerCountsPausesAddsAndRunsAtZero()
     {
         Environment.SetEnvironmentVariable("NINJA_MEDIA", "سورة الكهف|العفاسي");

@@ -83,6 +83,17 @@ public class CoreTests
         body.Text = "اشتري عيش";
         Assert.Equal("اشتري عيش", w.Tabs[1].Text);
 
+        // A tab's menu renames it and shows its own text, so typing can't overwrite it.
+        Button Tab(int i) => all.OfType<FlowLayoutPanel>().First().Controls.OfType<Button>().ElementAt(i);
+        Tab(0).ContextMenuStrip.Items[0].PerformClick();
+        Assert.Equal("نص", body.Text);
+        endRename();
+        // Two quick clicks on a tab start renaming it.
+        Tab(1).PerformClick();
+        Tab(1).PerformClick();
+        Assert.True(rename.Visible);
+        endRename();
+
         // Deleting the only tab resets it instead of removing it.
         w.Tabs.RemoveAt(0);
         w.ActiveTab = 0;

@@ -48,8 +48,11 @@ extern int GdipAddPathArc(void *path, float x, float y, float w, float h, float 
 extern int GdipClosePathFigure(void *path);
 extern int GdipCreateRegionPath(void *path, void **region);
 extern int GdipDeletePath(void *path);
+extern int GdipDeleteRegion(void *region);
 
-/* gdi32: a region is a libgdiplus region, which Mono's Region.FromHrgn clones. */
+/* gdi32: a region is a libgdiplus region, which Mono's Region.FromHrgn clones. The live ones are
+ * listed so that DeleteObject tells them from bitmaps. */
+static void *regions[64];
 void *CreateRoundRectRgn(int l, int t, int r, int b, int w, int h)
 {
     void *path = NULL, *region = NULL;
@@ -62,6 +65,7 @@ void *CreateRoundRectRgn(int l, int t, int r, int b, int w, int h)
     GdipClosePathFigure(path);
     GdipCreateRegionPath(path, &region);
     GdipDeletePath(path);
+    for (int i = 0; i < 64; i++) if (!regions[i]) { regions[i] = region; break; }
     return region;
 }
 
@@ -72,7 +76,11 @@ int ReleaseDC(void *hwnd, void *dc) { return 1; }
 void *CreateCompatibleDC(void *dc) { return calloc(1, sizeof(DC)); }
 BOOL DeleteDC(void *dc) { free(dc); return 1; }
 void *SelectObject(void *dc, void *obj) { void *old = ((DC *)dc)->bitmap; ((DC *)dc)->bitmap = obj; return old; }
-BOOL DeleteObject(void *obj) { return obj && GdipDisposeImage(obj) == 0; }
+BOOL DeleteObject(void *obj)
+{
+    for (int i = 0; obj && i < 64; i++) if (regions[i] == obj) { regions[i] = NULL; return GdipDeleteRegion(obj) == 0; }
+    return obj && GdipDisposeImage(obj) == 0;
+}
 
 /* ── user32: windows are X windows (Mono's handles are their ids) ──────────────── */
 static Display *dpy;
