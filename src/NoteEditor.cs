@@ -6,7 +6,6 @@ using System.Windows.Forms;
 class NoteEditor : Form
 {
     [DllImport("gdi32.dll")] static extern IntPtr CreateRoundRectRgn(int a, int b, int c, int d, int e, int f);
-    [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr obj);
 
     readonly WidgetCfg W; readonly Action onDone;
     readonly Color bg, fg, chip, accent;
@@ -30,7 +29,7 @@ class NoteEditor : Form
         // FromHrgn copies the region, so the handle is deleted after.
         IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, (int)(48 * S), (int)(48 * S));
         Region = Region.FromHrgn(rgn);
-        DeleteObject(rgn);
+        Native.DeleteObject(rgn);
         Font = new Font("Segoe UI", 10.5f);
 
         var top = new Panel { Dock = DockStyle.Top, Height = (int)(46 * S), BackColor = bg };
